@@ -94,9 +94,15 @@ namespace VeldeRo.Launcher.Updater
             {
                 using (Process parent = Process.GetProcessById(parentId))
                 {
-                    if (!parent.WaitForExit(120000))
+                    Stopwatch watch = Stopwatch.StartNew();
+                    while (!parent.HasExited)
                     {
-                        throw new TimeoutException("Лаунчер не завершился за отведённое время.");
+                        if (watch.ElapsedMilliseconds > 120000)
+                        {
+                            throw new TimeoutException("Лаунчер не завершился за отведённое время.");
+                        }
+
+                        Thread.Sleep(100);
                     }
                 }
             }
